@@ -373,7 +373,7 @@ namespace FirmwareUpdate
         private int OverrideUpdRecipe(UpdateArgs updArgs)
         {
             // The recipe is sent only on a normal (not fail-safe) update that was not a confirmed
-            // reinstall. This step always returns PASS, whatever sendInstallRecipe reports.
+            // reinstall. It returns what sendInstallRecipe reports, or PASS when no recipe is sent.
             if (isOverrideUpdRecipe && !isUpdFromFailSafe)
             {
                 XmlDocument doc = new XmlDocument();
@@ -385,7 +385,7 @@ namespace FirmwareUpdate
                 ParseFwVersionRemoveRecipe(updArgs, doc, idn_Str.idnFwVersion);
 
                 byte[] xml = convertXmlToByte(doc);
-                sendInstallRecipe(doc, xml);
+                return sendInstallRecipe(doc, xml);
             }
             return PASS;
         }
