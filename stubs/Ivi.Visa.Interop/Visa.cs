@@ -139,7 +139,7 @@ namespace Ivi.Visa.Interop
         {
             try
             {
-                ((Session)IO).stream.Write(bytes);
+                IO.Write(ref bytes, bytes.Length);
             }
             catch (Exception e)
             {
