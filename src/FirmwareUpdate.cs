@@ -547,7 +547,7 @@ namespace FirmwareUpdate
             }
 
             //send 50000 byte per transfer. last is residue
-            for (uint sendcnt = 0; sendcnt <= binarydata.Length / pack.MaxPerBlockSize; sendcnt++)
+            for (uint sendcnt = 0; sendcnt * pack.MaxPerBlockSize < binarydata.Length; sendcnt++)
             {
                 // determine amount of byte to transfer, send 50000 byte per transfer. last is residue
                 uint remainder = (uint)binarydata.Length - (pack.MaxPerBlockSize * sendcnt);
