@@ -400,7 +400,7 @@ namespace FirmwareUpdate
         {
             // 0 = nk
             // 1 = fpga
-            Dictionary<int, string> isaFileDict = new Dictionary<int, string>()
+            Dictionary<int, string> stepFileDict = new Dictionary<int, string>()
             { { 0, "nk.hth" },
               { 1, "fpga.bit" }
             };
@@ -408,13 +408,13 @@ namespace FirmwareUpdate
             // Splits both versions on '-' and compares them segment by segment. For installed
             // "2.1-3.0-7" against target "2.1-3.4", segment 0 matches, so the nk.hth step is
             // removed, while segment 1 differs and the fpga.bit step stays.
-            string[] installIsaVerArr = idnFwVerStr.Split(new string[] { "-" }, StringSplitOptions.None);
-            string[] updterVerArr = updArgs.updToVersion.Split(new string[] { "-" }, StringSplitOptions.None);
+            string[] installedVerArr = idnFwVerStr.Split(new string[] { "-" }, StringSplitOptions.None);
+            string[] updaterVerArr = updArgs.updToVersion.Split(new string[] { "-" }, StringSplitOptions.None);
 
             // index is parsed as the key
-            foreach (KeyValuePair<int, string> kvp in isaFileDict)
+            foreach (KeyValuePair<int, string> kvp in stepFileDict)
             {
-                if (installIsaVerArr[kvp.Key] == updterVerArr[kvp.Key])
+                if (installedVerArr[kvp.Key] == updaterVerArr[kvp.Key])
                 {
                     removeInstallStep(doc, kvp.Value);
                 } 
@@ -531,7 +531,7 @@ namespace FirmwareUpdate
             // meas byte is 1
             int bytesize = 1;
             // Line-feed byte (10), checked at the end of each block on socket sessions.
-            byte parseTemp = 10;
+            byte lineFeed = 10;
 
             bool ret = true;
             byte[] binarydata;
@@ -554,26 +554,26 @@ namespace FirmwareUpdate
                 uint binarylength = (remainder > pack.MaxPerBlockSize) ? pack.MaxPerBlockSize : remainder;
                 uint partialIndex = (pack.MaxPerBlockSize * sendcnt);
 
-                // get its binarylength index while dequeing it from list
-                int binarylengthIndexLength = Marshal.SizeOf(binarylength);
+                // length in bytes of the block index put before each block
+                int blockIndexLength = Marshal.SizeOf(binarylength);
                 // next three lines concats block index to byte[] partialstream
-                byte[] binarylengthIndex = BitConverter.GetBytes(sendcnt);
+                byte[] blockIndex = BitConverter.GetBytes(sendcnt);
                 // Each block is the 4-byte counter from BitConverter, in machine byte order,
                 // followed by that block's slice of the package.
                 byte[] partialstream = new byte[binarylength];
                 Array.Copy(binarydata, (pack.MaxPerBlockSize * sendcnt), partialstream, 0, binarylength);
 
-                IEnumerable<byte> sendcmd = binarylengthIndex.Concat(partialstream);
+                IEnumerable<byte> sendcmd = blockIndex.Concat(partialstream);
                 byte[] sendcmd2byte = sendcmd.ToArray();
 
                 ioObj.WriteIEEEBlock(scpiUpd, sendcmd2byte, true);
 
                 // The last byte of the block sits at binarylength + 4 - 1. When it is a line feed
                 // on a socket session, one more line-feed byte is written after the block.
-                if(IsTcpipSocketConnection() && (sendcmd2byte[binarylength + binarylengthIndexLength - bytesize] == parseTemp))
+                if(IsTcpipSocketConnection() && (sendcmd2byte[binarylength + blockIndexLength - bytesize] == lineFeed))
                 {
                     byte[] data = new byte[bytesize];
-                    data[0] = parseTemp;
+                    data[0] = lineFeed;
                     ioObj.IO.Write(ref data, bytesize);
                 }
 
@@ -683,12 +683,12 @@ namespace FirmwareUpdate
             getIdnParseStr(idn_UpdatedStr);
 
             // strip build string from firmware version
-            string updRestul = idn_UpdatedStr.idnFwVersion;
+            string updatedFwVersion = idn_UpdatedStr.idnFwVersion;
             // Strips everything from the last '-' onward, so "2.1-3.4-17" becomes "2.1-3.4", which
             // is then compared exactly with the target.
-            string updToVersion = updRestul.Substring(0, updRestul.LastIndexOf("-"));
+            string updatedVersion = updatedFwVersion.Substring(0, updatedFwVersion.LastIndexOf("-"));
 
-            if (String.Equals(updToVersion, updArgs.updToVersion))
+            if (String.Equals(updatedVersion, updArgs.updToVersion))
             {
                 ret = PASS;
             }
