@@ -435,7 +435,7 @@ namespace FirmwareUpdate
             // The instrument answers with the number of bytes it stored; a count that differs from
             // the length sent gives FAIL.
             string sizeWritten = ioObj.ReadString();
-            if(Convert.ToUInt32(sizeWritten) != (uint)size)
+            if(Convert.ToUInt32(sizeWritten) != size)
             {
                 ret = FAIL;
             }
@@ -485,10 +485,8 @@ namespace FirmwareUpdate
         }
         private byte[] convertXmlToByte(XmlDocument doc)
         {
-            byte[] returnByte;
             string sXML = convertXmlToString(doc);
-            returnByte = System.Text.Encoding.ASCII.GetBytes(sXML);
-            return returnByte;
+            return System.Text.Encoding.ASCII.GetBytes(sXML);
         }
         private int StartBinaryTransfer(UpdateArgs updArgs)
         {
@@ -561,10 +559,9 @@ namespace FirmwareUpdate
                 // Each block is the 4-byte counter from BitConverter, in machine byte order,
                 // followed by that block's slice of the package.
                 byte[] partialstream = new byte[binarylength];
-                Array.Copy(binarydata, (pack.MaxPerBlockSize * sendcnt), partialstream, 0, binarylength);
+                Array.Copy(binarydata, partialIndex, partialstream, 0, binarylength);
 
-                IEnumerable<byte> sendcmd = blockIndex.Concat(partialstream);
-                byte[] sendcmd2byte = sendcmd.ToArray();
+                byte[] sendcmd2byte = blockIndex.Concat(partialstream).ToArray();
 
                 ioObj.WriteIEEEBlock(scpiUpd, sendcmd2byte, true);
 
@@ -601,8 +598,7 @@ namespace FirmwareUpdate
             ioObj.WriteString(scpiQuery, true);
             string rsltStr = ioObj.ReadString();
             // A reply starting with "+1" means the instrument holds the transferred file.
-            bool ret = rsltStr.StartsWith("+1");
-            return ret;
+            return rsltStr.StartsWith("+1");
         }
 
         // retrieve fw installation instruction from modular project, separate by resources
@@ -610,12 +606,9 @@ namespace FirmwareUpdate
         {
             Assembly thisExe;
             thisExe = System.Reflection.Assembly.GetExecutingAssembly();
-            string[] resourceList = thisExe.GetManifestResourceNames();
-
             // The resource name is the prefix from GetCurrentNamespace, a dot, and then the file
             // name.
-            Stream file = thisExe.GetManifestResourceStream(GetCurrentNamespace() + "." + embeddedImageName);
-            return file;
+            return thisExe.GetManifestResourceStream(GetCurrentNamespace() + "." + embeddedImageName);
         }
         private string GetCurrentNamespace()
         {
@@ -735,7 +728,7 @@ namespace FirmwareUpdate
         }
         private string getElapsedTime(string startTime)
         {
-            DateTime startDate = DateTime.Parse(startTime.ToString());
+            DateTime startDate = DateTime.Parse(startTime);
             DateTime endDate = DateTime.Parse(getTime());
             // Parses both trimmed times and subtracts them, then trims the TimeSpan text the same
             // way as getTime.

@@ -7,7 +7,6 @@
  */
 using Ivi.Visa.Interop;
 using System.Collections.Generic;
-using FirmwareUpdate;
 using System;
 using System.Diagnostics;
 using System.Reflection;
@@ -83,9 +82,8 @@ namespace FirmwareUpdate
                 }
                 else
                 {
-                    string strToPrint = e.Message;
                     Console.WriteLine("\nUpdate Status : FAIL!");
-                    Console.WriteLine("PROGRAM Error: " + strToPrint + "\n");
+                    Console.WriteLine("PROGRAM Error: " + e.Message + "\n");
                 }
             }
         }
